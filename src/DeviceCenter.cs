@@ -794,8 +794,10 @@ namespace DllDeviceMan
                 finally
                 {
                     // The sleep sits in finally so that every pass, including one that fails,
-                    // waits MONITORING_INFO_TIME (60 s) before polling again.
-                    Thread.Sleep((int)MONITORING_INFO_TIME);
+                    // waits MONITORING_INFO_TIME (60 s) before polling again. An abort waits for a
+                    // finally block to end, so the wait also ends as soon as Release clears the flag.
+                    for (int nSlept = 0; nSlept < MONITORING_INFO_TIME && m_bMonitoringInfo == true; nSlept += 100)
+                        Thread.Sleep(100);
                 }
 
             }
