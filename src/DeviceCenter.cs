@@ -1054,7 +1054,7 @@ namespace DllDeviceMan
                 }
 
                 DevSess = null;
-                DevSess = GetDeviceSessionByCnxID(pEvent->m_nCnxID);
+                DevSess = GetDeviceSessionByCnxID2(pEvent->m_nCnxID);
 
                 if (DevSess == null)
                 {

@@ -77,8 +77,8 @@ namespace DllDeviceMan
 		public MediaSession AddMediaSession(MediaReq MedReq)
 		{
 			MediaSession vi;
-			// The lookup uses m_nMediaID, while the new session is stored under m_nAgentMID.
-			MediaSession a = GetMediaSession(MedReq.m_nMediaID);
+			// The lookup uses m_nAgentMID, the id the new session is stored under.
+			MediaSession a = GetMediaSession(MedReq.m_nAgentMID);
 			if (a != null)
 			{
 				// 기존 미디어 세션 강제 삭제, stop media tlv 보내기

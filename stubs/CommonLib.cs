@@ -79,6 +79,7 @@ namespace CommonLib
         SNMP_INFO,
         SNMP_NVR_INFO,
         SNMP_DVR_INFO,
+        MEDIA_EVENT,
     }
 
     public enum SUB_EVENT_TYPE
@@ -1110,7 +1111,8 @@ namespace CommonLib.Control
         public bool m_bDISEnable;
     }
 
-    public class Thumbnail : BaseObj
+    /// <summary>data[0] of an MS_CONFIG THUMBNAIL request; the answer's binary is the image.</summary>
+    public class Thumbnail : MediaServerConfig
     {
         public byte[] m_btImage;
     }
