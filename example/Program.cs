@@ -113,7 +113,7 @@ namespace Example
             device.Name = "Example device";
             device.OID = DeviceOID;
             device.m_lstTempParam[TEMP_PARAM_KEY.OID] = DeviceOID;
-            device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, "192.168.0.10", 4520);
+            device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, "127.0.0.1", 4520);
             dc.AddChannel(device);
 
             Host host = new Host();

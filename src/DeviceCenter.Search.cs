@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 
 using CommonLib;
 using CommonLib.Channels;
@@ -21,38 +20,29 @@ namespace DllDeviceMan
         public int Req_SearchAuthority(RequestObj ReqObj)
         {
             SearchAuthority searchAuth = (SearchAuthority)ReqObj.m_lstData[0];
-            BaseUnit device = m_DataCenter.GetChannel(searchAuth.Uuid);
             DeviceSession DevSess = GetDeviceSession(searchAuth.Uuid);
 
-            if (DevSess == null)
+            // Without a session SendXnsRequest answers the host NOT_LOGIN_YET.
+            if (DevSess != null)
             {
-                if (device != null)
+                SearchToken searchToken;
+                if (ReqObj.m_nSubCommand == SUB_REQ_TYPE.SEARCH_AUTH)
                 {
-                    ErrorLogDevSess(device, new StackFrame());
+                    uint nCnxID = DevSess.IsEmptyBaseSearchToken() ? DevSess.m_nCnxID : GetNextCnxID();
+                    searchToken = new SearchToken(nCnxID, ReqObj.m_nSessID);
+                    DevSess.AddSearchToken(searchToken);
+                }
+                else
+                {
+                    searchToken = DevSess.GetSearchTokenBySessID(ReqObj.m_nSessID);
                 }
 
-                ReqObj.m_nResCode = RES_CODE.NOT_LOGIN_YET;
-                m_IDevMan.OnResponse(ReqObj);
-                return RET.ERR_RESOURCE;
-            }
-
-            SearchToken searchToken;
-            if (ReqObj.m_nSubCommand == SUB_REQ_TYPE.SEARCH_AUTH)
-            {
-                uint nCnxID = DevSess.IsEmptyBaseSearchToken() ? DevSess.m_nCnxID : GetNextCnxID();
-                searchToken = new SearchToken(nCnxID, ReqObj.m_nSessID);
-                DevSess.AddSearchToken(searchToken);
-            }
-            else
-            {
-                searchToken = DevSess.GetSearchTokenBySessID(ReqObj.m_nSessID);
-            }
-
-            // A release for a session with no token goes on the device's own connection and
-            // Res_SearchAuthority passes its answer on.
-            if (searchToken != null)
-            {
-                searchAuth.m_nCnxID2 = searchToken.m_nCnxID;
+                // A release for a session with no token goes on the device's own connection and
+                // Res_SearchAuthority passes its answer on.
+                if (searchToken != null)
+                {
+                    searchAuth.m_nCnxID2 = searchToken.m_nCnxID;
+                }
             }
 
             return SendXnsRequest(XnsCmd.XNS_REQ_SEARCH_AUTHORITY, ReqObj);

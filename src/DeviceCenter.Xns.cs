@@ -215,6 +215,7 @@ namespace DllDeviceMan
         {
             BaseObj Data = (ReqObj.m_lstData.Count > 0) ? ReqObj.m_lstData[0] : null;
             IntPtr pData;
+            int nSize;
 
             switch (nXnsCmd)
             {
@@ -272,30 +273,19 @@ namespace DllDeviceMan
                         return pData;
                     }
 
-                case XnsCmd.XNS_REQ_MEDIA_CONTROL: return AllocXnsData(nSeqID, sizeof(xns_media_control_tag));
-                case XnsCmd.XNS_REQ_MEDIA_TALK_CONTROL: return AllocXnsData(nSeqID, sizeof(xns_talk_tag));
-                case XnsCmd.XNS_REQ_SEARCH_CALENDAR: return AllocXnsData(nSeqID, sizeof(xns_search_query_tag));
-                case XnsCmd.XNS_REQ_SEARCH_MOTION_GRID: return AllocXnsData(nSeqID, sizeof(xns_motion_grid_tag));
                 case XnsCmd.XNS_REQ_SEARCH_MOTION: return AllocXnsData(nSeqID, sizeof(xns_result_day_tag));
-                case XnsCmd.XNS_REQ_EXTERNAL_AUX_GET_INFO: return AllocXnsData(nSeqID, sizeof(xns_external_control_list));
-                case XnsCmd.XNS_REQ_CONFIG_IMPORT: return AllocXnsData(nSeqID, sizeof(xns_cfg_import));
-                case XnsCmd.XNS_REQ_CONFIG_EXPORT: return AllocXnsData(nSeqID, sizeof(xns_cfg_export));
-                case XnsCmd.XNS_REQ_SW_UPLOAD: return AllocXnsData(nSeqID, sizeof(xns_sw_upload));
-                case XnsCmd.XNS_REQ_NVR_CHANNEL_INFO: return AllocXnsData(nSeqID, sizeof(xns_channel_info));
-                case XnsCmd.XNS_REQ_HEATMAP_GRID: return AllocXnsData(nSeqID, sizeof(xns_heatmap_grid_tag));
-                case XnsCmd.XNS_REQ_GET_SNMP: return AllocXnsData(nSeqID, sizeof(xns_snmp_info_tag));
-
-                case XnsCmd.XNS_REQ_EXTERNAL_AUX_CONTROL:
-                    {
-                        ExtAuxCtrl.ListItem Item = ((ExtAuxCtrl)Data).m_lstItem[0];
-
-                        pData = AllocXnsData(nSeqID, sizeof(xns_external_control_unit));
-                        xns_external_control_unit* pUnit = (xns_external_control_unit*)pData;
-                        pUnit->m_nIndex = Item.m_nIndex;
-                        pUnit->m_nType = Item.m_nType;
-                        pUnit->m_nStatus = Item.m_nStatus;
-                        return pData;
-                    }
+                case XnsCmd.XNS_REQ_MEDIA_CONTROL: nSize = sizeof(xns_media_control_tag); break;
+                case XnsCmd.XNS_REQ_MEDIA_TALK_CONTROL: nSize = sizeof(xns_talk_tag); break;
+                case XnsCmd.XNS_REQ_SEARCH_CALENDAR: nSize = sizeof(xns_search_query_tag); break;
+                case XnsCmd.XNS_REQ_SEARCH_MOTION_GRID: nSize = sizeof(xns_motion_grid_tag); break;
+                case XnsCmd.XNS_REQ_EXTERNAL_AUX_GET_INFO: nSize = sizeof(xns_external_control_list); break;
+                case XnsCmd.XNS_REQ_EXTERNAL_AUX_CONTROL: nSize = sizeof(xns_external_control_unit); break;
+                case XnsCmd.XNS_REQ_CONFIG_IMPORT: nSize = sizeof(xns_cfg_import); break;
+                case XnsCmd.XNS_REQ_CONFIG_EXPORT: nSize = sizeof(xns_cfg_export); break;
+                case XnsCmd.XNS_REQ_SW_UPLOAD: nSize = sizeof(xns_sw_upload); break;
+                case XnsCmd.XNS_REQ_NVR_CHANNEL_INFO: nSize = sizeof(xns_channel_info); break;
+                case XnsCmd.XNS_REQ_HEATMAP_GRID: nSize = sizeof(xns_heatmap_grid_tag); break;
+                case XnsCmd.XNS_REQ_GET_SNMP: nSize = sizeof(xns_snmp_info_tag); break;
 
                 case XnsCmd.XNS_REQ_ALARM_OUT_CONTROL:
                 case XnsCmd.XNS_REQ_ALARM_RESET:
@@ -307,22 +297,34 @@ namespace DllDeviceMan
                 case XnsCmd.XNS_REQ_SEARCH_AUTHORITY:
                 case XnsCmd.XNS_CMD_SEARCH_POS:
                 case XnsCmd.XNS_REQ_POS_CANCEL:
-                    {
-                        pData = AllocXnsData(nSeqID, sizeof(xns_target_tag));
-                        xns_target_tag* pTarget = (xns_target_tag*)pData;
-                        if (Data != null)
-                        {
-                            CopyUnitOID(Data.Uuid, pTarget->m_btOID);
-                        }
-                        if (Data is AlarmOutCtrl)
-                        {
-                            pTarget->m_nValue = ((AlarmOutCtrl)Data).m_nStatus;
-                        }
-                        return pData;
-                    }
+                    nSize = sizeof(xns_target_tag);
+                    break;
+
+                default:
+                    return IntPtr.Zero;
             }
 
-            return IntPtr.Zero;
+            // Each of these SDK structs begins with the OID of the unit it targets.
+            pData = AllocXnsData(nSeqID, nSize);
+            CopyUnitOID(Data.Uuid, ((xns_target_tag*)pData)->m_btOID);
+
+            if (Data is AlarmOutCtrl)
+            {
+                ((xns_target_tag*)pData)->m_nValue = ((AlarmOutCtrl)Data).m_nStatus;
+            }
+            else if (Data is MediaCtrl)
+            {
+                ((xns_media_control_tag*)pData)->m_nMediaID = ((MediaCtrl)Data).m_nMediaID;
+            }
+            else if (nXnsCmd == XnsCmd.XNS_REQ_EXTERNAL_AUX_CONTROL)
+            {
+                ExtAuxCtrl.ListItem Item = ((ExtAuxCtrl)Data).m_lstItem[0];
+                xns_external_control_unit* pUnit = (xns_external_control_unit*)pData;
+                pUnit->m_nIndex = Item.m_nIndex;
+                pUnit->m_nType = Item.m_nType;
+                pUnit->m_nStatus = Item.m_nStatus;
+            }
+            return pData;
         }
 
         protected IntPtr AllocXnsData(uint nSeqID, int nSize)

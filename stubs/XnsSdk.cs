@@ -275,8 +275,6 @@ namespace DllDeviceMan
     [StructLayout(LayoutKind.Sequential)]
     public struct xns_search_date_tag
     {
-        public uint m_nYear;
-        public uint m_nMonth;
         public uint m_nDay;            // answer: bit i set = day i+1 has data
     }
 
@@ -346,7 +344,6 @@ namespace DllDeviceMan
     public unsafe struct xns_cfg_import
     {
         public fixed byte m_btOID[10];
-        public fixed sbyte m_szFilePath[260];
         public uint m_nProgress;
     }
 
@@ -354,7 +351,6 @@ namespace DllDeviceMan
     public unsafe struct xns_cfg_export
     {
         public fixed byte m_btOID[10];
-        public fixed sbyte m_szFilePath[260];
         public uint m_nProgress;
     }
 
@@ -362,7 +358,6 @@ namespace DllDeviceMan
     public unsafe struct xns_sw_upload
     {
         public fixed byte m_btOID[10];
-        public fixed sbyte m_szFilePath[260];
         public uint m_nProgress;
     }
 

@@ -165,7 +165,7 @@ namespace DllDeviceMan.Tests
             RES_CODE nMapped = DeviceCenter.XnsErr2ResCode(XnsErr.E_XNS_PROGRESS);
             var cmds = new (REQ_TYPE, int, BaseObj, RES_CODE)[] { (REQ_TYPE.CONFIG_IMPORT, XnsCmd.XNS_REQ_CONFIG_IMPORT, new CfgImport(), nMapped),
                 (REQ_TYPE.CONFIG_EXPORT, XnsCmd.XNS_REQ_CONFIG_EXPORT, new CfgExport(), nMapped), (REQ_TYPE.SW_UPLOAD, XnsCmd.XNS_REQ_SW_UPLOAD, new SwUpgrade(), RES_CODE.ERPROGRES) };
-            // The three SDK structs share one layout: OID, file path, progress.
+            // The three SDK structs share one layout: OID, progress.
             xns_sw_upload* pFinal = TestDevice.New(new xns_sw_upload { m_nProgress = 100 });
             foreach (var (cmd, nXnsCmd, data, progress) in cmds)
             {
