@@ -85,10 +85,11 @@ namespace DllDeviceMan.Tests
         [Fact]
         public void ConnectByAddressOrDdnsCreatesTheCameraAndAlarmInputInUpdateObject()
         {
-            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", "", 0, RECORDER_TYPE.NONE);
+            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", "", 0, RECORDER_TYPE.NONE), byDdns2 = f.AddDevice("01000000000000000013", "", 0, RECORDER_TYPE.NONE);
             byDdns.NetInfo.m_strDdnsID = "DDNS-12";
+            byDdns2.NetInfo.m_strDdnsID = "DDNS-13";
 
-            foreach (Recorder device in new[] { byAddr, byDdns })
+            foreach (Recorder device in new[] { byAddr, byDdns, byDdns2 })
             {
                 string strCam = "04" + device.OID.Substring(2), strIn = "05" + device.OID.Substring(2);
                 f.Device.Answer(XnsCmd.XNS_REQ_OBJECT_LIST, pReq =>
@@ -108,6 +109,7 @@ namespace DllDeviceMan.Tests
 
             Assert.Equal("10.0.0.11", f.Center.GetDeviceSession(byAddr.Uuid).m_strAddress);
             Assert.Equal("DDNS-12", f.Center.GetDeviceSession(byDdns.Uuid).m_strDdnsId);
+            Assert.Equal("DDNS-13", f.Center.GetDeviceSession(byDdns2.Uuid).m_strDdnsId);
         }
 
         [Fact]
