@@ -126,6 +126,12 @@ namespace DllDeviceMan.Tests
             TestDevice.RaiseEvent(XnsCmd.XNS_EVT_DEV_OBJECTS, nCnxID, pObjs);
 
             Assert.NotNull(WaitEvent(EVENT_TYPE.UPDATE_OBJECT, nvr.Uuid));
+
+            // EVENT_ON also asks an NVR/DVR for its attention info.
+            RequestObj ReqObj = new RequestObj(REQ_TYPE.EVENT_ON);
+            ReqObj.m_lstData.Add(nvr);
+            f.Man.Request(ReqObj);
+            Assert.NotNull(f.Host.Wait(f.Host.Responses, r => r.m_nCommand == REQ_TYPE.MS_CONFIG && ((MediaServerConfig)r.m_lstData[0]).m_nMsCommand == MsCmd.SyncMasterSetCmd.NVR_ATTENTION_INFO));
             // Thread_EventSnmpInfo hands them on every 10 s.
             Assert.NotNull(f.Host.Wait(f.Host.Events, e => e.m_nCommand == EVENT_TYPE.SNMP_INFO &&
                 ((SnmpInfo)e.m_lstData[0]).m_lstSnmpData.Exists(d => d.m_Uuid == camera.Uuid && d.m_nResCode == (uint)RES_CODE.NONE), 12000));
