@@ -276,8 +276,6 @@ namespace CommonLib
     {
         NONE = 0,
         LIVE,
-        PLAYBACK,
-        BACKUP,
     }
 
     public enum VIDEO_FRM

@@ -42,20 +42,6 @@ namespace DataCenterLib
             }
         }
 
-        /// <summary>Removes the unit with that Uuid (not its sub-units).</summary>
-        public void RemoveChannel(Guid uuid)
-        {
-            lock (m_lock)
-            {
-                BaseUnit old;
-                if (m_dicChannel.TryGetValue(uuid, out old))
-                {
-                    m_dicChannel.Remove(uuid);
-                    m_lstChannel.Remove(old);
-                }
-            }
-        }
-
         /// <summary>The unit with that Uuid; null when unknown.</summary>
         public override BaseUnit GetChannel(Guid uuid)
         {

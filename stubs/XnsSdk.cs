@@ -167,7 +167,6 @@ namespace DllDeviceMan
         public const byte OTYPE_ALARM_IN = 5;
         public const byte OTYPE_ALARM_OUT = 6;
         public const byte OTYPE_ALARM_BEEP = 7;
-        public const byte OTYPE_PROFILE = 8;
         public const byte OTYPE_BLACKBOX = 9;
         public const byte OTYPE_SVR_STREAMER = 10;
         public const byte OTYPE_VIDEO_WALL_UNIT = 11;
