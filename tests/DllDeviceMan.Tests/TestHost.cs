@@ -104,7 +104,7 @@ namespace DllDeviceMan.Tests
         }
 
         /// <summary>Unmanaged copy of a struct that stays valid for the rest of the run.</summary>
-        public static T* New<T>(T value) where T : struct
+        public static T* New<T>(T value) where T : unmanaged
         {
             IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T)));
             Marshal.StructureToPtr(value, p, false);
