@@ -35,26 +35,11 @@ namespace DllDeviceMan
                 unit = m_DataCenter.GetChannel(oid);
                 if (unit == null)
                 {
-                    switch ((SUB_TYPE)oid[0])
+                    unit = NewChannelOfType(oid[0]);
+                    if (unit == null)
                     {
-                        case SUB_TYPE.CAMERA:
-                            unit = new DataCenterLib.CameraEx();
-                            break;
-
-                        case SUB_TYPE.ALARM_INPUT:
-                            unit = new BaseChannel();
-                            unit.ChannelType = CHANNEL_TYPE.ALARM_IN;
-                            break;
-
-                        case SUB_TYPE.ALARM_OUTPUT:
-                        case SUB_TYPE.ALARM_BEEP:
-                            unit = new BaseChannel();
-                            unit.ChannelType = CHANNEL_TYPE.ALARM_OUT;
-                            break;
-
-                        default:
-                            LogManager.OutputDebugString(string.Format("[ERROR] DeviceCenter::ParseObjectList() - no unit for OID type({0})", oid[0]));
-                            continue;
+                        LogManager.OutputDebugString(string.Format("[ERROR] DeviceCenter::ParseObjectList() - no unit for OID type({0})", oid[0]));
+                        continue;
                     }
 
                     unit.Uuid = Guid.NewGuid();
@@ -70,6 +55,27 @@ namespace DllDeviceMan
             }
 
             return RET.ERR_OK;
+        }
+
+        /// <summary>
+        /// A new channel for an OID's type byte: a camera, an alarm input or an alarm output; null
+        /// for any other type.
+        /// </summary>
+        public BaseChannel NewChannelOfType(byte btType)
+        {
+            switch ((SUB_TYPE)btType)
+            {
+                case SUB_TYPE.CAMERA:
+                    return new DataCenterLib.CameraEx();
+
+                case SUB_TYPE.ALARM_INPUT:
+                    return new BaseChannel { ChannelType = CHANNEL_TYPE.ALARM_IN };
+
+                case SUB_TYPE.ALARM_OUTPUT:
+                case SUB_TYPE.ALARM_BEEP:
+                    return new BaseChannel { ChannelType = CHANNEL_TYPE.ALARM_OUT };
+            }
+            return null;
         }
 
         public bool IsNvrOrDvr(BaseUnit unit)

@@ -183,24 +183,8 @@ namespace DllDeviceMan
                         byte[] oid = new byte[10];
                         CommUtil.ConvertstrOIDTbyteOID(ref oid, msCamera.OID);
 
-                        BaseChannel channel;
-                        switch ((SUB_TYPE)oid[0])
-                        {
-                            case SUB_TYPE.ALARM_INPUT:
-                                channel = new BaseChannel();
-                                channel.ChannelType = CHANNEL_TYPE.ALARM_IN;
-                                break;
-
-                            case SUB_TYPE.ALARM_OUTPUT:
-                            case SUB_TYPE.ALARM_BEEP:
-                                channel = new BaseChannel();
-                                channel.ChannelType = CHANNEL_TYPE.ALARM_OUT;
-                                break;
-
-                            default:
-                                channel = new DataCenterLib.CameraEx();
-                                break;
-                        }
+                        // An MsCamera of any other type is a camera.
+                        BaseChannel channel = NewChannelOfType(oid[0]) ?? new DataCenterLib.CameraEx();
 
                         unit = AddMsUnit(channel, uuidDevice, msCamera.OID, oidList);
                     }
