@@ -26,21 +26,18 @@ namespace DllDeviceMan
             bool bRegister = (ReqObj.m_nSubCommand == SUB_REQ_TYPE.REGISTER_DEVICE);
             BaseComponent device = (BaseComponent)ReqObj.m_lstData[bRegister ? 1 : 0];
 
-            string strAddr;
-            ushort nPort;
-            device.NetInfo.GetAddress(ADDRESS_TYPE.IP_STR, out strAddr, out nPort);
-
-            // A DDNS device has no address, so it is looked up by its DDNS ID alone.
-            bool bDdns = (string.IsNullOrEmpty(device.NetInfo.m_strDdnsID) != true);
-            DeviceSession DevSess = bDdns ? GetDeviceSession(device.NetInfo.m_strDdnsID) : GetDeviceSession(strAddr, nPort);
+            DeviceSession DevSess = GetDeviceSession(device.NetInfo);
             if (DevSess == null)
             {
-                if (bDdns)
+                if (string.IsNullOrEmpty(device.NetInfo.m_strDdnsID) != true)
                 {
                     DevSess = new DeviceSession(GetNextCnxID(), m_MedCenter, device.Uuid, device.NetInfo.m_strDdnsID);
                 }
                 else
                 {
+                    string strAddr;
+                    ushort nPort;
+                    device.NetInfo.GetAddress(ADDRESS_TYPE.IP_STR, out strAddr, out nPort);
                     DevSess = new DeviceSession(GetNextCnxID(), m_MedCenter, device.Uuid, strAddr, nPort);
                 }
 

@@ -15,14 +15,17 @@ namespace DllDeviceMan
     {
         /// <summary>
         /// The media session (data[0] MediaReq: ParentUuid the device, Uuid the camera) is added
-        /// first, replacing one with the same media id, then the open is sent; its answer is the
-        /// generic one.
+        /// first when the device has a session, replacing one with the same media id, then the
+        /// open is sent; its answer is the generic one.
         /// </summary>
         public int Req_MediaOpen(RequestObj ReqObj)
         {
             MediaReq MediaReqData = (MediaReq)ReqObj.m_lstData[0];
 
-            m_MedCenter.AddMediaSession(MediaReqData);
+            if (GetDeviceSession(MediaReqData.ParentUuid) != null)
+            {
+                m_MedCenter.AddMediaSession(MediaReqData);
+            }
 
             return SendXnsRequest(XnsCmd.XNS_REQ_MEDIA_OPEN, ReqObj);
         }
@@ -30,11 +33,17 @@ namespace DllDeviceMan
         /// <summary>
         /// Sent straight to the SDK, not queued: Release closes every media session after the
         /// request thread has stopped. MEDIA_CLOSE and MEDIA_DELETE close the stream,
-        /// METADATA_CLOSE the metadata.
+        /// METADATA_CLOSE the metadata; the host's MEDIA_CLOSE also removes the media session.
         /// </summary>
         public int Req_MediaClose(RequestObj ReqObj)
         {
             uint nXnsCmd = (ReqObj.m_nCommand == REQ_TYPE.METADATA_CLOSE) ? (uint)XnsCmd.XNS_REQ_METADATA_CLOSE : (uint)XnsCmd.XNS_REQ_MEDIA_CLOSE;
+
+            if (ReqObj.m_nCommand == REQ_TYPE.MEDIA_CLOSE)
+            {
+                MediaReq MediaReqData = (MediaReq)ReqObj.m_lstData[0];
+                m_MedCenter.DeleteMediaSession(MediaReqData.m_nAgentMID, MediaReqData.m_nStreamType);
+            }
 
             return SendXnsRequest(nXnsCmd, ReqObj);
         }

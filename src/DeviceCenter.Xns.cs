@@ -97,7 +97,7 @@ namespace DllDeviceMan
         }
 
         /// <summary>
-        /// Answers the pending requests older than XNS_RESPONSE_TIME_OUT with TIME_OUT; an SNMP
+        /// Answers the pending requests with no answer for XNS_RESPONSE_TIME_OUT with TIME_OUT; an SNMP
         /// poll with no answer is reported through Res_GetSnmpNoResponse.
         /// </summary>
         public void Thread_ResponseWaitData()
@@ -286,10 +286,10 @@ namespace DllDeviceMan
                 case XnsCmd.XNS_REQ_NVR_CHANNEL_INFO: nSize = sizeof(xns_channel_info); break;
                 case XnsCmd.XNS_REQ_HEATMAP_GRID: nSize = sizeof(xns_heatmap_grid_tag); break;
                 case XnsCmd.XNS_REQ_GET_SNMP: nSize = sizeof(xns_snmp_info_tag); break;
+                case XnsCmd.XNS_REQ_IMAGE_ENHANCEMENT: nSize = sizeof(xns_image_enhancement_tag); break;
 
                 case XnsCmd.XNS_REQ_ALARM_OUT_CONTROL:
                 case XnsCmd.XNS_REQ_ALARM_RESET:
-                case XnsCmd.XNS_REQ_IMAGE_ENHANCEMENT:
                 case XnsCmd.XNS_REQ_IMAGE_CAMERA_SET:
                 case XnsCmd.XNS_REQ_AUTOTRACKING_CONTROL:
                 case XnsCmd.XNS_REQ_AUTOTRACKING_SET:
@@ -315,6 +315,15 @@ namespace DllDeviceMan
             else if (Data is MediaCtrl)
             {
                 ((xns_media_control_tag*)pData)->m_nMediaID = ((MediaCtrl)Data).m_nMediaID;
+                if (nXnsCmd == XnsCmd.XNS_REQ_MEDIA_TALK_CONTROL)
+                {
+                    ((xns_talk_tag*)pData)->m_nAction = ((MediaCtrl)Data).m_nCommand;
+                }
+            }
+            else if (Data is ImageEnhancement)
+            {
+                ((xns_image_enhancement_tag*)pData)->m_nParameter = ((ImageEnhancement)Data).m_nParameter;
+                ((xns_image_enhancement_tag*)pData)->m_bDISEnable = ((ImageEnhancement)Data).m_bDISEnable ? 1u : 0u;
             }
             else if (nXnsCmd == XnsCmd.XNS_REQ_EXTERNAL_AUX_CONTROL)
             {
@@ -446,10 +455,20 @@ namespace DllDeviceMan
                 LogManager.OutputDebugString(LOG_LEVEL.EXCEPTION, this, String.Format("[EXCEPTION] DeviceCenter::OnResponse() XnsCmd({0}) - {1}\n{2}", pReq->m_nCommand, e.Message, e.StackTrace));
             }
 
-            // A request that is still pending (a progress answer) keeps its data for the next one.
-            if (PeekXnsResData(pReq->m_nSeqID) == null)
+            // A request that is still pending (a progress answer) keeps its data for the next one,
+            // and its time-out counts from this answer.
+            uint nSeqID = pReq->m_nSeqID;
+            lock (m_lstXnsResData)
             {
-                FreeXnsData(pReq->m_nSeqID);
+                XnsReqData Pending = m_lstXnsResData.Find(Data => Data.m_nSeqID == nSeqID);
+                if (Pending != null)
+                {
+                    Pending.m_tRegTime = Win32API.GetTickCount();
+                }
+                else
+                {
+                    FreeXnsData(nSeqID);
+                }
             }
 
             return nRet;

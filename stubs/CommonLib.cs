@@ -820,12 +820,12 @@ namespace CommonLib.Channels
         private readonly Dictionary<ADDRESS_TYPE, string> m_dicAddress = new Dictionary<ADDRESS_TYPE, string>();
         private readonly Dictionary<ADDRESS_TYPE, ushort> m_dicPort = new Dictionary<ADDRESS_TYPE, ushort>();
 
+        /// <summary>An address type that was never set gives no address (null) and port 0.</summary>
         public void GetAddress(ADDRESS_TYPE type, out string addr, out ushort port)
         {
             lock (m_dicAddress)
             {
-                if (!m_dicAddress.TryGetValue(type, out addr) || addr == null)
-                    addr = "";
+                m_dicAddress.TryGetValue(type, out addr);
                 if (!m_dicPort.TryGetValue(type, out port))
                     port = 0;
             }

@@ -256,6 +256,14 @@ namespace DllDeviceMan
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public unsafe struct xns_image_enhancement_tag
+    {
+        public fixed byte m_btOID[10];
+        public uint m_nParameter;
+        public uint m_bDISEnable;      // 1: DIS on
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public unsafe struct xns_media_control_tag
     {
         public fixed byte m_btOID[10];
@@ -481,7 +489,8 @@ namespace DllDeviceMan
     public unsafe delegate int Dele_OnAudio(xns_frame_tag* pFrame);
     public unsafe delegate int Dele_OnMetadata(xns_frame_tag* pFrame);
     public unsafe delegate int Dele_OnLog(uint nLevel, sbyte* szModule, sbyte* szMessage);
-    // The device: gets each request, may point m_pData at result data, returns the error code.
+    // The device: gets each request, may point m_pData at result data, returns the error code,
+    // or XnsSdk.ANSWER_LATER when it answers later itself through XnsSdk.RaiseResponse.
     public unsafe delegate int Dele_Device(xns_request_tag* pReq);
 
     // ---- The SDK: one per process ----
@@ -489,6 +498,7 @@ namespace DllDeviceMan
     public static unsafe class XnsSdk
     {
         public static Dele_Device Device;
+        public const int ANSWER_LATER = -1;
 
         static readonly object s_lock = new object();
         static Worker s_worker;
@@ -617,7 +627,7 @@ namespace DllDeviceMan
                     }
                 }
                 Dele_OnResponse sink = s_onResponse;
-                if (sink != null)
+                if (sink != null && r.m_nErrCode != ANSWER_LATER)
                     sink(&r);
             });
             return XnsErr.E_XNS_OK;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 using CommonLib;
 using CommonLib.Channels;
@@ -130,6 +131,16 @@ namespace DllDeviceMan.Tests
                 Assert.True(ResObj != null, cmd.ToString());
                 Assert.Equal(RES_CODE.NOT_SUPPORTED, ResObj.m_nResCode);
             }
+
+            // The device sees each image enhancement's parameter and DIS flag.
+            xns_image_enhancement_tag sent = new xns_image_enhancement_tag();
+            f.Device.Answer(XnsCmd.XNS_REQ_IMAGE_ENHANCEMENT, pReq => { sent = *(xns_image_enhancement_tag*)pReq->m_pData; return 0; });
+            foreach (var (nParameter, bDIS) in new[] { (9u, true), (13u, false) })
+            {
+                Request(REQ_TYPE.IMAGE_ENHANCEMENT, new ImageEnhancement { Uuid = m_Camera.Uuid, m_nParameter = nParameter, m_bDISEnable = bDIS });
+                f.Host.WaitResponse(REQ_TYPE.IMAGE_ENHANCEMENT);
+                Assert.Equal(new[] { nParameter, bDIS ? 1u : 0u }, new[] { sent.m_nParameter, sent.m_bDISEnable });
+            }
         }
 
         [Fact]
@@ -167,15 +178,22 @@ namespace DllDeviceMan.Tests
                 (REQ_TYPE.CONFIG_EXPORT, XnsCmd.XNS_REQ_CONFIG_EXPORT, new CfgExport(), nMapped), (REQ_TYPE.SW_UPLOAD, XnsCmd.XNS_REQ_SW_UPLOAD, new SwUpgrade(), RES_CODE.ERPROGRES) };
             // The three SDK structs share one layout: OID, progress.
             xns_sw_upload* pFinal = TestDevice.New(new xns_sw_upload { m_nProgress = 100 });
+            // Progress runs past the time-out: each answer renews the pending request's time.
+            f.Center.XNS_RESPONSE_TIME_OUT = 500;
             foreach (var (cmd, nXnsCmd, data, progress) in cmds)
             {
                 f.Device.Answer(nXnsCmd, pReq =>
                 {
-                    xns_request_tag final = *pReq;
-                    final.m_nErrCode = XnsErr.E_XNS_OK;
-                    final.m_pData = pFinal;
-                    XnsSdk.RaiseResponse(final);
-                    return XnsErr.E_XNS_PROGRESS;
+                    xns_request_tag answer = *pReq;
+                    new Thread(() =>
+                    {
+                        answer.m_nErrCode = XnsErr.E_XNS_PROGRESS;
+                        for (int i = 0; i < 4; i++) { Thread.Sleep(200); XnsSdk.RaiseResponse(answer); }
+                        answer.m_nErrCode = XnsErr.E_XNS_OK;
+                        answer.m_pData = pFinal;
+                        XnsSdk.RaiseResponse(answer);
+                    }).Start();
+                    return XnsSdk.ANSWER_LATER;
                 });
                 data.Uuid = m_Nvr.Uuid;
                 RequestObj ReqObj = Request(cmd, data);
@@ -184,11 +202,12 @@ namespace DllDeviceMan.Tests
                 Assert.Equal(progress, first.m_nResCode);
                 Assert.NotSame(ReqObj, first);
 
-                RequestObj last = f.Host.WaitResponse(cmd);
+                RequestObj last = f.Host.Wait(f.Host.Responses, r => r.m_nCommand == cmd && r.m_nResCode != progress);
                 Assert.Same(ReqObj, last);
                 Assert.Equal(RES_CODE.NOERR, last.m_nResCode);
                 Assert.Equal(100u, (uint)data.GetType().GetField("m_nProgress").GetValue(data));
             }
+            f.Center.XNS_RESPONSE_TIME_OUT = 20000;
         }
 
         RequestObj NvrChannelInfo(uint nLiveFlags)

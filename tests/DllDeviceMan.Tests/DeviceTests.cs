@@ -85,7 +85,7 @@ namespace DllDeviceMan.Tests
         [Fact]
         public void ConnectByAddressOrDdnsCreatesTheCameraAndAlarmInputInUpdateObject()
         {
-            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", "", 0, RECORDER_TYPE.NONE), byDdns2 = f.AddDevice("01000000000000000013", "", 0, RECORDER_TYPE.NONE);
+            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", null, 0, RECORDER_TYPE.NONE), byDdns2 = f.AddDevice("01000000000000000013", null, 0, RECORDER_TYPE.NONE);
             byDdns.NetInfo.m_strDdnsID = "DDNS-12";
             byDdns2.NetInfo.m_strDdnsID = "DDNS-13";
 
@@ -110,6 +110,16 @@ namespace DllDeviceMan.Tests
             Assert.Equal("10.0.0.11", f.Center.GetDeviceSession(byAddr.Uuid).m_strAddress);
             Assert.Equal("DDNS-12", f.Center.GetDeviceSession(byDdns.Uuid).m_strDdnsId);
             Assert.Equal("DDNS-13", f.Center.GetDeviceSession(byDdns2.Uuid).m_strDdnsId);
+
+            // EVENT_ON marks each DDNS device's own session: its sensor event reaches the host.
+            foreach (Recorder device in new[] { byDdns2, byDdns })
+                f.Man.Request(new RequestObj(REQ_TYPE.EVENT_ON) { m_lstData = { device } });
+            foreach (Recorder device in new[] { byDdns, byDdns2 })
+            {
+                BaseUnit sensor = f.DataCenter.GetChannel("05" + device.OID.Substring(2));
+                TestDevice.RaiseEvent(XnsCmd.XNS_EVT_SENSOR, f.Center.GetDeviceSession(device.Uuid).m_nCnxID, DeviceEvent(sensor.OID, 1));
+                Assert.Equal(device.Uuid, WaitEvent(EVENT_TYPE.DEV_EVENT, sensor.Uuid).m_ParentUuid);
+            }
         }
 
         [Fact]

@@ -123,6 +123,14 @@ namespace DllDeviceMan.Tests
 
             lock (m_lstClosed) Assert.Contains(101u, m_lstClosed);
             Assert.Equal(2u, Media.GetMediaSession(101).m_nVideoProfile);
+
+            // A device with no session, and one not in the data center: no media session is added.
+            Recorder other = f.AddDevice("01000000000000000109", "10.0.0.109", 4520, RECORDER_TYPE.NONE);
+            Camera cam = f.AddUnit<Camera>(other, "04000000000000000109", CHANNEL_TYPE.CAMERA);
+            Assert.Equal(RES_CODE.NOT_LOGIN_YET, Send(f, REQ_TYPE.MEDIA_OPEN, Req(other, cam, 108, 1)).m_nResCode);
+            Assert.Equal(RES_CODE.NOT_LOGIN_YET, Send(f, REQ_TYPE.MEDIA_OPEN, Req(new Recorder(), new Camera(), 109, 1)).m_nResCode);
+            Assert.Null(Media.GetMediaSession(108));
+            Assert.Null(f.Host.WaitResponse(REQ_TYPE.MEDIA_OPEN, 500));
         }
 
         [Fact]
@@ -206,25 +214,31 @@ namespace DllDeviceMan.Tests
         public void MediaControlGetsTheControlIdAndTalkControlTheMappedResult()
         {
             f.Device.Answer(XnsCmd.XNS_REQ_MEDIA_CONTROL, pReq => { ((xns_media_control_tag*)pReq->m_pData)->m_nMediaControlID = 77; return XnsErr.E_XNS_OK; });
-            f.Device.Answer(XnsCmd.XNS_REQ_MEDIA_TALK_CONTROL, pReq => XnsErr.E_XNS_BUSY);
+            List<uint> lstAction = new List<uint>();
+            f.Device.Answer(XnsCmd.XNS_REQ_MEDIA_TALK_CONTROL, pReq => { lstAction.Add(((xns_talk_tag*)pReq->m_pData)->m_nAction); return XnsErr.E_XNS_BUSY; });
             MediaCtrl ctrl = new MediaCtrl { Uuid = m_Camera.Uuid, m_nMediaID = 106 };
 
             Assert.Equal(RES_CODE.NOERR, Send(f, REQ_TYPE.MEDIA_CONTROL, ctrl).m_nResCode);
             Assert.Equal(77u, ctrl.m_nMediaControlID);
 
-            Assert.Equal(RES_CODE.DEVICE_BUSY, Send(f, REQ_TYPE.MEDIA_TALK_CONTROL, new MediaCtrl { Uuid = m_Camera.Uuid }).m_nResCode);
+            Assert.Equal(RES_CODE.DEVICE_BUSY, Send(f, REQ_TYPE.MEDIA_TALK_CONTROL, new MediaCtrl { Uuid = m_Camera.Uuid, m_nCommand = XnsErr.XNSE_TALK_ON }).m_nResCode);
+            Send(f, REQ_TYPE.MEDIA_TALK_CONTROL, new MediaCtrl { Uuid = m_Camera.Uuid });
+            Assert.Equal(new uint[] { XnsErr.XNSE_TALK_ON, 0 }, lstAction);
         }
 
         [Fact]
-        public void MediaCloseAndMetadataCloseAreAnswered()
+        public void MetadataCloseKeepsTheSessionAndMediaCloseRemovesIt()
         {
             f.Device.Answer(XnsCmd.XNS_REQ_METADATA_CLOSE, pReq => XnsErr.E_XNS_BUSY);
-
-            Assert.Equal(RES_CODE.NOERR, Send(f, REQ_TYPE.MEDIA_CLOSE, Req(f.Recorder, m_Camera, 107, 1)).m_nResCode);
-            lock (m_lstClosed) Assert.Contains(107u, m_lstClosed);
+            Send(f, REQ_TYPE.MEDIA_OPEN, Req(f.Recorder, m_Camera, 107, 1));
 
             Assert.Equal(RES_CODE.DEVICE_BUSY, Send(f, REQ_TYPE.METADATA_CLOSE, Req(f.Recorder, m_Camera, 107, 1)).m_nResCode);
             Assert.Equal(f.Center.GetDeviceSession(f.Recorder.Uuid).m_nCnxID, f.Device.LastRequest(XnsCmd.XNS_REQ_METADATA_CLOSE).Value.m_nCnxID);
+            Assert.NotNull(Media.GetMediaSession(107));
+
+            Assert.Equal(RES_CODE.NOERR, Send(f, REQ_TYPE.MEDIA_CLOSE, Req(f.Recorder, m_Camera, 107, 1)).m_nResCode);
+            lock (m_lstClosed) Assert.Contains(107u, m_lstClosed);
+            Assert.Null(Media.GetMediaSession(107));
         }
 
         [Fact]

@@ -87,7 +87,8 @@ namespace DllDeviceMan.Tests
             f.Center.XNS_RESPONSE_TIME_OUT = 300;
             try
             {
-                f.Device.Answer(XnsCmd.XNS_REQ_ALARM_RESET, pReq => { Thread.Sleep(1500); return XnsErr.E_XNS_OK; });
+                xns_request_tag late = new xns_request_tag();
+                f.Device.Answer(XnsCmd.XNS_REQ_ALARM_RESET, pReq => { late = *pReq; return XnsSdk.ANSWER_LATER; });
                 RequestObj ReqObj = new RequestObj(REQ_TYPE.ALARM_RESET);
                 ReqObj.m_lstData.Add(f.Recorder);
 
@@ -95,7 +96,8 @@ namespace DllDeviceMan.Tests
 
                 Assert.Equal(RES_CODE.TIME_OUT, f.Host.WaitResponse(REQ_TYPE.ALARM_RESET).m_nResCode);
                 // The late answer finds nothing pending and reaches the host no more.
-                Assert.Null(f.Host.WaitResponse(REQ_TYPE.ALARM_RESET, 2000));
+                XnsSdk.RaiseResponse(late);
+                Assert.Null(f.Host.WaitResponse(REQ_TYPE.ALARM_RESET, 1000));
             }
             finally
             {

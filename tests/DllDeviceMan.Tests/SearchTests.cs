@@ -231,26 +231,27 @@ namespace DllDeviceMan.Tests
             Marshal.Copy(text, 0, (IntPtr)pos.m_szText, text.Length);
             IntPtr pPage = (IntPtr)TestDevice.New(new xns_search_result_pos_tag { m_nTotalCount = 1, m_nCount = 1, m_pPosInfo = TestDevice.New(pos) });
 
-            // The device hands a page to the SDK's event sink (on the SDK's thread) before its answer.
-            Dele_OnEvent sink = DeviceManFixture.Field<Dele_OnEvent>(f.Center, "OnEventSink");
+            // The device raises two pages, then answers.
             f.Device.Answer(XnsCmd.XNS_CMD_SEARCH_POS, pReq =>
             {
-                xns_event_tag evt = new xns_event_tag { m_nEventID = XnsCmd.XNS_EVT_POS_RESULT, m_nCnxID = pReq->m_nCnxID, m_pData = (void*)pPage };
-                sink(&evt);
-                return XnsErr.E_XNS_OK;
+                TestDevice.RaiseEvent(XnsCmd.XNS_EVT_POS_RESULT, pReq->m_nCnxID, (void*)pPage);
+                TestDevice.RaiseEvent(XnsCmd.XNS_EVT_POS_RESULT, pReq->m_nCnxID, (void*)pPage);
+                XnsSdk.RaiseResponse(*pReq);
+                return XnsSdk.ANSWER_LATER;
             });
             RequestObj ReqObj = new RequestObj(REQ_TYPE.POS_SEARCH);
             ReqObj.m_lstData.Add(new PosSearchQuery { Uuid = f.Recorder.Uuid });
             f.Man.Request(ReqObj);
 
-            RequestObj page = f.Host.Wait(f.Host.Responses, r => r.m_nCommand == REQ_TYPE.POS_SEARCH && r.m_nResCode == RES_CODE.ERPROGRES);
+            Assert.Equal(RES_CODE.NOERR, f.Host.Wait(f.Host.Responses, r => r == ReqObj).m_nResCode);
+            lock (f.Host) Assert.Equal(2, f.Host.Responses.FindAll(r => r.m_nCommand == REQ_TYPE.POS_SEARCH && r.m_nResCode == RES_CODE.ERPROGRES).Count);
+            RequestObj page = f.Host.WaitResponse(REQ_TYPE.POS_SEARCH);
             PosSearchResult.PosInfo info = ((PosSearchResult)page.m_lstData[0]).m_lstPosInfo[0];
             Assert.Equal(new[] { cam.Uuid }, info.m_lstCamUuid);
             Assert.Equal(epos.Uuid, info.m_nEposUuid);
             Assert.Equal("COLA|1.50", info.m_strText);
             Assert.Equal("15 07:13:20", Time(info.m_tEventTime));
-
-            Assert.Equal(RES_CODE.NOERR, f.Host.Wait(f.Host.Responses, r => r == ReqObj).m_nResCode);
+            f.Host.Clear();
 
             // The answer ended the search: a late page reaches no one.
             TestDevice.RaiseEvent(XnsCmd.XNS_EVT_POS_RESULT, BaseCnx, (void*)pPage);

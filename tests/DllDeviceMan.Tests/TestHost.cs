@@ -169,7 +169,8 @@ namespace DllDeviceMan.Tests
             device.OID = strOID;
             device.RecorderType = type;
             device.m_lstTempParam[TEMP_PARAM_KEY.OID] = strOID;
-            device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, strAddr, nPort);
+            if (strAddr != null)
+                device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, strAddr, nPort);
             DataCenter.AddChannel(device);
             return device;
         }
