@@ -180,34 +180,37 @@ namespace DllDeviceMan.Tests
             xns_sw_upload* pFinal = TestDevice.New(new xns_sw_upload { m_nProgress = 100 });
             // Progress runs past the time-out: each answer renews the pending request's time.
             f.Center.XNS_RESPONSE_TIME_OUT = 500;
-            foreach (var (cmd, nXnsCmd, data, progress) in cmds)
+            try
             {
-                f.Device.Answer(nXnsCmd, pReq =>
+                foreach (var (cmd, nXnsCmd, data, progress) in cmds)
                 {
-                    xns_request_tag answer = *pReq;
-                    new Thread(() =>
+                    f.Device.Answer(nXnsCmd, pReq =>
                     {
-                        answer.m_nErrCode = XnsErr.E_XNS_PROGRESS;
-                        for (int i = 0; i < 4; i++) { Thread.Sleep(200); XnsSdk.RaiseResponse(answer); }
-                        answer.m_nErrCode = XnsErr.E_XNS_OK;
-                        answer.m_pData = pFinal;
-                        XnsSdk.RaiseResponse(answer);
-                    }).Start();
-                    return XnsSdk.ANSWER_LATER;
-                });
-                data.Uuid = m_Nvr.Uuid;
-                RequestObj ReqObj = Request(cmd, data);
+                        xns_request_tag answer = *pReq;
+                        new Thread(() =>
+                        {
+                            answer.m_nErrCode = XnsErr.E_XNS_PROGRESS;
+                            for (int i = 0; i < 4; i++) { Thread.Sleep(200); XnsSdk.RaiseResponse(answer); }
+                            answer.m_nErrCode = XnsErr.E_XNS_OK;
+                            answer.m_pData = pFinal;
+                            XnsSdk.RaiseResponse(answer);
+                        }).Start();
+                        return XnsSdk.ANSWER_LATER;
+                    });
+                    data.Uuid = m_Nvr.Uuid;
+                    RequestObj ReqObj = Request(cmd, data);
 
-                RequestObj first = f.Host.WaitResponse(cmd);
-                Assert.Equal(progress, first.m_nResCode);
-                Assert.NotSame(ReqObj, first);
+                    RequestObj first = f.Host.WaitResponse(cmd);
+                    Assert.Equal(progress, first.m_nResCode);
+                    Assert.NotSame(ReqObj, first);
 
-                RequestObj last = f.Host.Wait(f.Host.Responses, r => r.m_nCommand == cmd && r.m_nResCode != progress);
-                Assert.Same(ReqObj, last);
-                Assert.Equal(RES_CODE.NOERR, last.m_nResCode);
-                Assert.Equal(100u, (uint)data.GetType().GetField("m_nProgress").GetValue(data));
+                    RequestObj last = f.Host.Wait(f.Host.Responses, r => r.m_nCommand == cmd && r.m_nResCode != progress);
+                    Assert.Same(ReqObj, last);
+                    Assert.Equal(RES_CODE.NOERR, last.m_nResCode);
+                    Assert.Equal(100u, (uint)data.GetType().GetField("m_nProgress").GetValue(data));
+                }
             }
-            f.Center.XNS_RESPONSE_TIME_OUT = 20000;
+            finally { f.Center.XNS_RESPONSE_TIME_OUT = 20000; }
         }
 
         RequestObj NvrChannelInfo(uint nLiveFlags)
