@@ -1175,11 +1175,13 @@ namespace DllDeviceMan
 
 
         /// <summary>
-        /// Matches a session by address and port. As an alternative, it matches by DDNS ID, but
-        /// only when the given DDNS ID is non-empty, so empty IDs never match each other.
+        /// A device with a DDNS ID is matched by its DDNS ID alone; a device without one is matched
+        /// by address and port.
         /// </summary>
         public DeviceSession GetDeviceSession(NetworkInfo netInfo)
         {
+            if (string.IsNullOrEmpty(netInfo.m_strDdnsID) != true) return GetDeviceSession(netInfo.m_strDdnsID);
+
             string addr = null;
             ushort port = 0;
 

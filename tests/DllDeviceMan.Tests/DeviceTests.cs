@@ -85,7 +85,7 @@ namespace DllDeviceMan.Tests
         [Fact]
         public void ConnectByAddressOrDdnsCreatesTheCameraAndAlarmInputInUpdateObject()
         {
-            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", null, 0, RECORDER_TYPE.NONE), byDdns2 = f.AddDevice("01000000000000000013", null, 0, RECORDER_TYPE.NONE);
+            Recorder byAddr = NewDevice("11"), byDdns = f.AddDevice("01000000000000000012", "", 0, RECORDER_TYPE.NONE), byDdns2 = f.AddDevice("01000000000000000013", "", 0, RECORDER_TYPE.NONE);
             byDdns.NetInfo.m_strDdnsID = "DDNS-12";
             byDdns2.NetInfo.m_strDdnsID = "DDNS-13";
 

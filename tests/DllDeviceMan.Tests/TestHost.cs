@@ -169,8 +169,7 @@ namespace DllDeviceMan.Tests
             device.OID = strOID;
             device.RecorderType = type;
             device.m_lstTempParam[TEMP_PARAM_KEY.OID] = strOID;
-            if (strAddr != null)
-                device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, strAddr, nPort);
+            device.NetInfo.SetAddress(ADDRESS_TYPE.IP_STR, strAddr, nPort);
             DataCenter.AddChannel(device);
             return device;
         }
