@@ -2940,9 +2940,10 @@ namespace DllDeviceMan
         }
 
         /// <summary>
-        /// On an SDK error, a single NO_DEVICE_RESPONSE entry for the parent device is queued.
-        /// Otherwise one entry per reported OID that exists in the data center is queued. Sizes are
-        /// scaled the same way as in Req_GetSnmp.
+        /// Nothing is queued once the parent device's session is gone. On an SDK error, a single
+        /// NO_DEVICE_RESPONSE entry for the parent device is queued. Otherwise one entry per
+        /// reported OID that exists in the data center is queued. Sizes are scaled the same way as
+        /// in Req_GetSnmp.
         /// </summary>
         public unsafe int Res_GetSnmp(xns_request_tag* pReq)
         {
@@ -2965,6 +2966,12 @@ namespace DllDeviceMan
 
                 if (oinfo != null)
                     DevSess = GetDeviceSession(oinfo.m_ParentUuid);
+
+                if (DevSess == null)
+                {
+                    LogManager.OutputDebugString("[ERROR] DeviceCenter::Res_GetSnmp() - DevSess == nullptr");
+                    return XnsErr.E_XNS_FAIL;
+                }
 
                 if (XnsErr2ResCode((uint)pReq->m_nErrCode) != RES_CODE.NOERR)
                 {
@@ -3281,6 +3288,11 @@ namespace DllDeviceMan
             ReqObj.m_nSeqID = GetNextSeqID();
 
             device = m_DataCenter.GetChannel(DevSess.m_btOID);
+            if (device == null)
+            {
+                LogManager.OutputDebugString("[ERROR] DeviceCenter::Evt_DeviceConnect() - m_DataCenter->GetChannel(DevSess->m_btOID) == nullptr");
+                return RET.ERR_RESOURCE;
+            }
             device.StatusEx |= ENTITY_STATUS_EX.SESSION_ON;
 
             ReqObj.m_lstData.Add(device);

@@ -225,11 +225,12 @@ namespace DllDeviceMan
 				this,
 				Text,
 				LogLib.DEBUG_LOG_TYPE.DEV);
-			// Reads the field once because Release may set it to null on another thread.
+			// Reads the field once because Release may set it to null on another thread; Release
+			// may also have disposed the timer while this callback ran.
 			Timer t = m_Timer;
 			if (t != null)
 			{
-				t.Change(5000, 0);
+				try { t.Change(5000, 0); } catch (ObjectDisposedException) { }
 			}
 		}
 	}

@@ -266,8 +266,12 @@ namespace DllDeviceMan.Tests
                 Assert.Equal(2, media.m_dicMediaSess.Count);
 
                 Console.SetError(TextWriter.Synchronized(log));
+                Timer timer = media.m_Timer;
                 fx.Dispose();
                 Console.SetError(stderr);
+                // A frame-count callback that runs while Release waits finds the timer disposed.
+                media.m_Timer = timer;
+                media.OnTimer(null);
 
                 // The SDK logs each request as it is handed over, before the release drops its queue.
                 string strClose = "XNS request cmd(" + XnsCmd.XNS_REQ_MEDIA_CLOSE + ") ";
